@@ -531,7 +531,7 @@ namespace FileTrans
 
 		public IFileSet GetFileSet(string FileID)
 		{
-			return null;
+			return FileSet.GetFileSetByRecv(_context,FileID);
 		}
 		#endregion
 	}

@@ -16,7 +16,7 @@ namespace FileTrans
         private const string TITLE = "FileSetTitle";
         private const string DESCRIPTION = "FileSetDescription";
         private const string GETFILESETBEFORE = "select "
-            + " from FileSetID,"
+            + " FileSetID,"
             + TITLE + ","
             + DESCRIPTION + ","
             + SENDDATE + ","
@@ -27,7 +27,8 @@ namespace FileTrans
             + "FolderID,"
             + "bResponsed,"
             + "FileTransID from FileTransSet "
-            + " where datediff(FileSetDate,{0}) < now()";
+            + " where DateAdd(day,{0},FileSetDate) < GetDate()"
+            + " and cReceiverID = @userid";
 
         //Sql Statement
 
@@ -625,9 +626,13 @@ namespace FileTrans
             string strSql = string.Format(GETFILESETBEFORE,day);
             SqlConnection sqlConnection = new SqlConnection(context.dbstrEIPDb);
             SqlCommand sqlCommand = new SqlCommand(strSql, sqlConnection);
+            SqlParameter parUserID = new SqlParameter("@userid", System.Data.SqlDbType.NVarChar, 50);
+            parUserID.Value = context.EmployeeID;
+            sqlCommand.Parameters.Add(parUserID);
             SqlDataReader sqlDataReader = null;
             try
             {
+                sqlConnection.Open();
                 sqlDataReader
                         = sqlCommand.ExecuteReader();
                 FileSet file = null;
@@ -879,7 +884,7 @@ namespace FileTrans
                 int count = GetFileSetCount(context, sqlConnection, whereClause, title, desc, startDate, endDate, sSender);
 				recTotal = count;
 
-				string strSql = SEARCHFILESETSQLWITHPAGING + whereClause + SEARCHORDER;
+				string strSql = SEARCHFILESETSQLWITHPAGING + whereClause + " " + orCls;
                 string paging = string.Format(strSql, (pageSize * (pageNum + 1)));
                 SqlCommand sqlCommand = new SqlCommand(paging,sqlConnection) ;
                 SqlParameter parUserID = new SqlParameter("@receiverid",
@@ -958,7 +963,7 @@ namespace FileTrans
                 int count = GetCountInFolder(sqlConnection, FolderID);
                 recTotal = count;
 
-                string strSql = string.Format(GETFILESETSQLWITHPAGING, (pageSize * (pageNum + 1)));
+                string strSql = string.Format(GETFILESETSQLWITHPAGING + " " + orCls, (pageSize * (pageNum + 1)));
                 SqlCommand sqlCommand = new SqlCommand(strSql, sqlConnection);
 
                 SqlParameter parFolderID = new SqlParameter("@id",
@@ -1427,6 +1432,7 @@ namespace FileTrans
                     _bResponse = (bool)sqlDataReader["bResponsed"];
                     _folder = (int)sqlDataReader["FolderID"];
                     _presender = (string)sqlDataReader["cPreSender"];
+                    _filetransid = (int)sqlDataReader["FileTransID"];
 					return true;
 				}
 				return false;
@@ -1468,6 +1474,7 @@ namespace FileTrans
                     _bResponse = (bool)sqlDataReader["bResponsed"];
                     _folder = (int)sqlDataReader["FolderID"];
                     _presender = (string)sqlDataReader["cPreSender"];
+                    _filetransid = (int)sqlDataReader["FileTransID"];
 					return true;
 				}
 				return false;

@@ -41,7 +41,7 @@ namespace FileTrans
 
 		public void MoveFileSetToFolder(string FileID, int FolderID)
 		{
-			
+			FileSet.MoveFilesToFolder( new string[]{ FileID } , FolderID , this._context );
 		}
 
 		public IFileSet CreateFileSet(string title)
@@ -100,6 +100,7 @@ namespace FileTrans
 
 		void IFileTransOwner.MoveFileSetToFolder(string FileID, IFileFolder Folder)
 		{
+			this.MoveFileSetToFolder( FileID , Folder.FolderID );
 		}
 
 		/// <summary>

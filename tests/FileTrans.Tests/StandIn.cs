@@ -1,3 +1,4 @@
+using System.Data.SqlClient;
 using FileTrans;
 using oaContext;
 using SqlServerStandIn;
@@ -52,6 +53,29 @@ namespace FileTrans.Tests
 				fileset.AddReceiver( receiver );
 			fileset.Insert();
 			return fileset.ID.ToString();
+		}
+
+		/// <summary>
+		/// Runs the test's own statement, for what no job does: ageing rows, clearing a table.
+		/// </summary>
+		public void Execute( string sql , params SqlParameter[] parameters )
+		{
+			using( SqlConnection connection = new SqlConnection( ConnectionString ) )
+			{
+				connection.Open();
+				SqlCommand command = new SqlCommand( sql , connection );
+				command.Parameters.AddRange( parameters );
+				command.ExecuteNonQuery();
+			}
+		}
+
+		/// <summary>
+		/// Moves the receiver's copy of a file set the given number of days into the past.
+		/// </summary>
+		public void Age( string fileset , string receiver , int days )
+		{
+			Execute( "update FileTransSet set FileSetDate = DateAdd(day,@days,FileSetDate) where FileSetID = @id and cReceiverID = @receiver" ,
+				new SqlParameter( "@days" , -days ) , new SqlParameter( "@id" , new Guid( fileset ) ) , new SqlParameter( "@receiver" , receiver ) );
 		}
 
 		public void Dispose()
