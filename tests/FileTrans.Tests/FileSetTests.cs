@@ -13,6 +13,32 @@ namespace FileTrans.Tests
 		}
 
 		[Fact]
+		public void InsertSendsOneRowPerReceiverUnderOneTransmissionAndOnlyOnce()
+		{
+			string first = StandIn.NewEmployee(), second = StandIn.NewEmployee();
+			IFileTransOwner sender = _db.Owner( StandIn.NewEmployee() );
+			IFileSet fileset = sender.CreateFileSet( "Minutes" );
+			fileset.Sender = sender.EmployeeID;
+			fileset.Description = "Monday's meeting";
+			fileset.AddReceiver( first );
+			fileset.AddReceiver( second );
+			fileset.AddAttachment( "minutes.doc" , "Minutes" , "2026" );
+			fileset.AddAttachment( "agenda.doc" , "Agenda" , "2026" );
+			fileset.Insert();
+
+			foreach( string receiver in new[] { first , second } )
+			{
+				IFileSet received = _db.Owner( receiver ).GetFileSetByRecv( fileset.ID.ToString() );
+				Assert.Equal( "Monday's meeting" , received.Description );
+				Assert.Equal( 1 , received.FileTransID );
+				Assert.Equal( 2 , received.Receivers.Count );
+			}
+			Assert.Equal( 2 , sender.GetAttachments( fileset.ID ).Count );
+			Assert.Throws<FileSetExistException>( () => fileset.Insert() );
+			Assert.Equal( 2 , sender.GetAttachments( fileset.ID ).Count );
+		}
+
+		[Fact]
 		public void AReceiverOpensAFileSetAndSeesWhoReceivedIt()
 		{
 			string first = StandIn.NewEmployee(), second = StandIn.NewEmployee();
@@ -60,14 +86,104 @@ namespace FileTrans.Tests
 			_db.Age( fresh , first , 4 );
 			IFileTransOwner owner = _db.Owner( first );
 			IFileTransConfig config = owner.GetFileTransConfig();
+			config.CircleOfClearLog = 0;
+			config.Save();
+			owner.ClearFileSetBefore();
+			Assert.Equal( "Old" , owner.GetFileSetByRecv( old ).Title );
+
 			config.CircleOfClearLog = 5;
 			config.Save();
-
 			owner.ClearFileSetBefore();
 
 			Assert.Null( owner.GetFileSetByRecv( old ).Title );
 			Assert.Equal( "Fresh" , owner.GetFileSetByRecv( fresh ).Title );
 			Assert.Equal( "Old" , _db.Owner( second ).GetFileSetByRecv( old ).Title );
+		}
+
+		[Fact]
+		public void SaveMarksOnlyTheEmployeesCopyAndNeedsOne()
+		{
+			string first = StandIn.NewEmployee(), second = StandIn.NewEmployee();
+			string id = StandIn.Send( _db.Owner( StandIn.NewEmployee() ) , "Read me" , first , second );
+			IFileTransOwner owner = _db.Owner( first );
+			IFileFolder folder = owner.CreateFolder( "Done" );
+
+			IFileSet fileset = owner.GetFileSetByRecv( id );
+			fileset.New = true;
+			fileset.Response = true;
+			fileset.SetFolder( folder.FolderID );
+			fileset.Save();
+
+			IFileSet saved = owner.GetFileSetByRecv( id ), other = _db.Owner( second ).GetFileSetByRecv( id );
+			Assert.Equal( new object[] { true , true , folder.FolderID } , new object[] { saved.New , saved.Response , saved.FolderID } );
+			Assert.Equal( new object[] { false , false , 0 } , new object[] { other.New , other.Response , other.FolderID } );
+			IFileTransOwner outsider = _db.Owner( StandIn.NewEmployee() );
+			Assert.Throws<FileSetNotExistException>( () => outsider.GetFileSetByRecv( id ).Save() );
+			Assert.Throws<FileSetNotExistException>( () => outsider.DeleteFileSet( id ) );
+		}
+
+		[Fact]
+		public void TransmitGivesNewReceiversACopyAndUpdatesHolders()
+		{
+			string first = StandIn.NewEmployee(), holder = StandIn.NewEmployee(), newcomer = StandIn.NewEmployee();
+			string id = StandIn.Send( _db.Owner( StandIn.NewEmployee() ) , "Pass on" , first , holder );
+			IFileSet held = _db.Owner( holder ).GetFileSetByRecv( id );
+			held.New = true;
+			held.Save();
+
+			Assert.True( _db.Owner( first ).GetFileSetByRecv( id ).Transmit( new ArrayList { newcomer , holder } ) );
+
+			IFileSet forwarded = _db.Owner( newcomer ).GetFileSetByRecv( id );
+			Assert.Equal( "Pass on" , forwarded.Title );
+			Assert.Equal( 2 , forwarded.FileTransID );
+			Assert.Equal( new[] { newcomer } , forwarded.Receivers.Cast<string>() );
+			Assert.False( _db.Owner( holder ).GetFileSetByRecv( id ).New );
+			int total = 0;
+			_db.Owner( holder ).SearchFileSet( null , 10 , 0 , ref total , null , null , null , null , -1 , new ArrayList() , OrderAsc.DESC );
+			Assert.Equal( 1 , total );
+		}
+
+		[Fact]
+		public void GetAttachmentsListsTheFileSetsAttachments()
+		{
+			IFileTransOwner sender = _db.Owner( StandIn.NewEmployee() );
+			IFileSet fileset = sender.CreateFileSet( "With files" );
+			fileset.Sender = sender.EmployeeID;
+			fileset.AddReceiver( StandIn.NewEmployee() );
+			Guid file = fileset.AddAttachment( "budget.xls" , "Budget" , "2026/12" );
+			fileset.Insert();
+
+			IFileAttachment attachment = Assert.IsAssignableFrom<IFileAttachment>( Assert.Single( sender.GetAttachments( fileset.ID ) ) );
+			Assert.Equal( new object[] { file , "budget.xls" , "Budget" , "2026/12" } ,
+				new object[] { attachment.FileID , attachment.FileName , attachment.FileTitle , attachment.FilePath } );
+			Assert.Empty( sender.GetAttachments( Guid.NewGuid() ) );
+		}
+
+		[Fact]
+		public void DeleteFileSetRemovesTheAttachmentsWithTheLastCopy()
+		{
+			string first = StandIn.NewEmployee(), second = StandIn.NewEmployee();
+			IFileTransOwner sender = _db.Owner( StandIn.NewEmployee() );
+			IFileSet fileset = sender.CreateFileSet( "Shared" );
+			fileset.Sender = sender.EmployeeID;
+			fileset.AddReceiver( first );
+			fileset.AddReceiver( second );
+			Guid file = fileset.AddAttachment( "plan.pdf" , "Plan" , "shared" );
+			fileset.Insert();
+			string id = fileset.ID.ToString();
+			// The path FileAttachment builds from ntfsFileSavePath, with its backslashes as written.
+			string stored = _db.FileStore + @"\FileTrans\_newfiles\shared\" + file;
+			File.WriteAllText( stored , "plan" );
+
+			_db.Owner( first ).DeleteFileSet( id );
+			Assert.Null( _db.Owner( first ).GetFileSetByRecv( id ).Title );
+			Assert.Single( sender.GetAttachments( fileset.ID ) );
+			Assert.True( File.Exists( stored ) );
+
+			_db.Owner( second ).DeleteFileSet( id );
+			Assert.Null( _db.Owner( second ).GetFileSetByRecv( id ).Title );
+			Assert.Empty( sender.GetAttachments( fileset.ID ) );
+			Assert.False( File.Exists( stored ) );
 		}
 	}
 }

@@ -58,5 +58,37 @@ namespace FileTrans.Tests
 			Assert.Equal( "b" , opened.Title );
 			Assert.Equal( folder.FolderID , opened.FolderID );
 		}
+		[Fact]
+		public void SearchFileSetFiltersBySenderDatesTitleDescriptionAndFolder()
+		{
+			IFileTransOwner ann = _db.Owner( StandIn.NewEmployee() ), bob = _db.Owner( StandIn.NewEmployee() );
+			string receiver = StandIn.NewEmployee();
+			IFileTransOwner owner = _db.Owner( receiver );
+			IFileSet fileset = ann.CreateFileSet( "Quarterly figures" );
+			fileset.Sender = ann.EmployeeID;
+			fileset.Description = "sales by region";
+			fileset.AddReceiver( receiver );
+			fileset.Insert();
+			string old = StandIn.Send( bob , "Old notice" , receiver );
+			_db.Age( old , receiver , 10 );
+			IFileFolder folder = owner.CreateFolder( "Kept" );
+			owner.MoveFileSetToFolder( old , folder );
+			string cut = DateTime.Now.AddDays( -5 ).ToString( "yyyy-MM-dd" );
+			int total = 0;
+			Func<string , string , string , string , string , int , string[]> search = ( sender , start , end , title , description , folderId ) =>
+				Titles( owner.SearchFileSet( sender , 10 , 0 , ref total , start , end , title , description , folderId , new ArrayList() , OrderAsc.DESC ) );
+
+			Assert.Equal( new[] { "Quarterly figures" , "Old notice" } , search( null , null , null , null , null , -1 ) );
+			Assert.Equal( new[] { "Old notice" } , search( bob.EmployeeID , null , null , null , null , -1 ) );
+			Assert.Equal( new[] { "Quarterly figures" } , search( null , cut , null , null , null , -1 ) );
+			Assert.Equal( new[] { "Old notice" } , search( null , null , cut , null , null , -1 ) );
+			Assert.Equal( new[] { "Quarterly figures" } , search( null , null , null , "figure" , null , -1 ) );
+			Assert.Equal( new[] { "Quarterly figures" } , search( null , null , null , null , "region" , -1 ) );
+			Assert.Equal( new[] { "Old notice" } , search( null , null , null , null , null , folder.FolderID ) );
+			Assert.Equal( 1 , total );
+			Assert.Empty( search( ann.EmployeeID , null , null , null , null , folder.FolderID ) );
+			Assert.Equal( 0 , total );
+		}
 	}
 }
+
