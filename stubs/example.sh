@@ -6,8 +6,9 @@ set -e
 cd "$(dirname "$0")/.."
 export FILETRANS_SQL_PORT=${FILETRANS_SQL_PORT:-14330}
 bash stubs/postgres.sh
-dotnet build -v q -nologo -clp:ErrorsOnly stubs/SqlServer
-dotnet build -v q -nologo -clp:ErrorsOnly example
+for project in stubs/SqlServer example; do
+	dotnet build -v q -nologo "$project" >/tmp/filetrans-build.log || { cat /tmp/filetrans-build.log; exit 1; }
+done
 dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServerStandIn.dll "$FILETRANS_SQL_PORT" >/dev/null &
 standin=$!
 trap 'kill $standin 2>/dev/null' EXIT
