@@ -285,7 +285,7 @@ namespace SqlServerStandIn
 						}
 					}
 				}
-				catch( Exception e ) when ( e is NpgsqlException || e is InvalidOperationException || e is NotSupportedException )
+				catch( Exception e )
 				{
 					tokens.Error( e is PostgresException ? ( (PostgresException)e ).MessageText : e.Message );
 					tokens.Done( done , 0x0002 , 0 );
@@ -446,6 +446,7 @@ namespace SqlServerStandIn
 			private byte _doneToken;
 			private ushort _doneStatus;
 			private long _doneCount;
+			private byte[] _scales;
 
 			public Tokens()
 			{
@@ -544,6 +545,7 @@ namespace SqlServerStandIn
 				BinaryWriter w = Next();
 				w.Write( (byte)0x81 );
 				w.Write( (ushort)reader.FieldCount );
+				_scales = new byte[ reader.FieldCount ];
 				for( int i = 0 ; i < reader.FieldCount ; i++ )
 				{
 					w.Write( 0 );
@@ -558,7 +560,10 @@ namespace SqlServerStandIn
 					else if( type == typeof( DateTime ) )
 						w.Write( new byte[] { 0x6F , 8 } );
 					else if( type == typeof( decimal ) )
-						w.Write( new byte[] { 0x6A , 17 , 38 , Scale( reader , i ) } );
+					{
+						_scales[i] = (byte)( reader.GetColumnSchema()[i].NumericScale ?? 0 );
+						w.Write( new byte[] { 0x6A , 17 , 38 , _scales[i] } );
+					}
 					else
 					{
 						w.Write( (byte)0xE7 );
@@ -567,11 +572,6 @@ namespace SqlServerStandIn
 					}
 					BVarChar( reader.GetName( i ) );
 				}
-			}
-
-			private static byte Scale( NpgsqlDataReader reader , int column )
-			{
-				return (byte)( reader.GetColumnSchema()[ column ].NumericScale ?? 0 );
 			}
 
 			public void Row( NpgsqlDataReader reader )
@@ -617,7 +617,7 @@ namespace SqlServerStandIn
 						{
 							decimal value = reader.GetDecimal( i );
 							byte[] magnitude = new byte[16];
-							new BigInteger( decimal.Round( Math.Abs( value ) * (decimal)Math.Pow( 10 , Scale( reader , i ) ) ) )
+							new BigInteger( decimal.Round( Math.Abs( value ) * (decimal)Math.Pow( 10 , _scales[i] ) ) )
 								.ToByteArray().CopyTo( magnitude , 0 );
 							w.Write( (byte)( value < 0 ? 0 : 1 ) );
 							w.Write( magnitude );
