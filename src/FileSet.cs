@@ -703,9 +703,13 @@ namespace FileTrans
             }
         }
 
-        private static int GetCountInFolder(SqlConnection con, int FolderID)
+        private static int GetCountInFolder(SqlConnection con, int FolderID, string ReceiverID)
         {
-            SqlCommand sqlCommand = new SqlCommand(EXISTFILESINFOLDER, con);
+            SqlCommand sqlCommand = new SqlCommand(EXISTFILESINFOLDER + " and cReceiverID = @receiverid", con);
+            SqlParameter parReceiverID = new SqlParameter("@receiverid",
+                        System.Data.SqlDbType.NVarChar, 100);
+            parReceiverID.Value = ReceiverID;
+            sqlCommand.Parameters.Add(parReceiverID);
             return InternalGetCountInFolder(sqlCommand, FolderID);
         }
 
@@ -960,7 +964,7 @@ namespace FileTrans
 
                 string orCls = GeneraterOrder(Orders, asc);
 
-                int count = GetCountInFolder(sqlConnection, FolderID);
+                int count = GetCountInFolder(sqlConnection, FolderID, context.EmployeeID);
                 recTotal = count;
 
                 string strSql = string.Format(GETFILESETSQLWITHPAGING + " " + orCls, (pageSize * (pageNum + 1)));

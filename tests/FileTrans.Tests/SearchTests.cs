@@ -48,7 +48,7 @@ namespace FileTrans.Tests
 			string[] ids = new[] { "b" , "a" , "c" }.Select( title => StandIn.Send( sender , title , receiver ) ).ToArray();
 			foreach( string id in ids )
 				folder.AddFileSet( owner.GetFileSetByRecv( id ) );
-			StandIn.Send( sender , "unfiled" , receiver );
+			StandIn.Send( sender , "unfiled" , receiver , StandIn.NewEmployee() );
 			int total = 0;
 
 			Assert.Equal( new[] { "c" , "b" } , Titles( folder.GetAllFileSet( 2 , 0 , ref total , ByTitle() , OrderAsc.DESC ) ) );
@@ -57,6 +57,8 @@ namespace FileTrans.Tests
 			IFileSet opened = folder.GetFileSet( ids[0] );
 			Assert.Equal( "b" , opened.Title );
 			Assert.Equal( folder.FolderID , opened.FolderID );
+			Assert.Equal( new[] { "unfiled" } , Titles( owner.GetFolder( 0 ).GetAllFileSet( 10 , 0 , ref total , ByTitle() , OrderAsc.DESC ) ) );
+			Assert.Equal( 1 , total );
 		}
 		[Fact]
 		public void SearchFileSetFiltersBySenderDatesTitleDescriptionAndFolder()
