@@ -124,14 +124,14 @@ namespace FileTrans
 				// The disk path is ntfsFileSavePath\FileTrans\_newfiles\FilePath\FileID. For
 				// example, path "a" and id g give ...\_newfiles\a\g.
 				string filename = _context.ntfsFileSavePath+@"\FileTrans\_newfiles\"+FilePath+@"\"+this.FileID;
-				// The file is removed before the row. If the delete command then fails, the
-				// caller's transaction can restore the row but not the file.
-				File.Delete(filename);
+				// The row is removed before the file. If the delete command fails, the file is
+				// still there for the row that the caller's transaction restores.
 				SqlCommand comm = new SqlCommand(DELETESQL,con,trans);
 				SqlParameter p1 = new SqlParameter("@id",SqlDbType.UniqueIdentifier,16,ParameterDirection.Input,
 					false,0,0,"",DataRowVersion.Default,_guid);
 				comm.Parameters.Add(p1);
 				comm.ExecuteNonQuery();
+				File.Delete(filename);
 			}
 			else
 			{
@@ -240,9 +240,7 @@ namespace FileTrans
 			}
 			finally
 			{
-				// reader is still null if adding parameters or ExecuteReader threw. Close then
-				// raises a NullReferenceException that hides the first error.
-				reader.Close();
+				if (null != reader) reader.Close();
 			}
 		}
 

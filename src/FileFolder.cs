@@ -82,9 +82,7 @@ namespace FileTrans
 			}
 			catch(Exception e)
 			{
-				// trans is still null if the connection failed to open. Rollback then throws a
-				// NullReferenceException in place of the original error.
-				trans.Rollback();
+				if (null != trans) trans.Rollback();
 				throw e;
 			}
 			finally
@@ -210,7 +208,7 @@ namespace FileTrans
 			}
 			catch(Exception e)
 			{
-				trans.Rollback();
+				if (null != trans) trans.Rollback();
 				throw e;
 			}
 			finally
@@ -292,7 +290,7 @@ namespace FileTrans
 			}
 			finally
 			{
-				reader.Close();
+				if (null != reader) reader.Close();
 			}
 		}
 		#endregion
@@ -343,7 +341,7 @@ namespace FileTrans
 			}
 			finally
 			{
-				reader.Close();
+				if (null != reader) reader.Close();
 			}
 		}
 		#endregion
@@ -393,7 +391,7 @@ namespace FileTrans
 			}
 			finally
 			{
-				reader.Close();
+				if (null != reader) reader.Close();
 			}
 		}
 	#endregion
@@ -478,7 +476,7 @@ namespace FileTrans
 			}
 			catch(Exception e)
 			{
-				trans.Rollback();
+				if (null != trans) trans.Rollback();
 				throw e;
 			}
 			finally
@@ -508,7 +506,7 @@ namespace FileTrans
 			}
 			catch(Exception e)
 			{
-				trans.Rollback();
+				if (null != trans) trans.Rollback();
 				throw e;
 			}
 			finally

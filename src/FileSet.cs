@@ -408,7 +408,7 @@ namespace FileTrans
             }
             catch (Exception e)
             {
-                trans.Rollback();
+                if (trans != null) trans.Rollback();
                 throw e;
             }
             finally
@@ -432,7 +432,7 @@ namespace FileTrans
             }
             catch (Exception e)
             {
-                trans.Rollback();
+                if (trans != null) trans.Rollback();
                 throw e;
             }
             finally
@@ -465,7 +465,7 @@ namespace FileTrans
             }
             catch (Exception e)
             {
-                trans.Rollback();
+                if (trans != null) trans.Rollback();
                 throw e;
             }
             finally
@@ -603,7 +603,7 @@ namespace FileTrans
 			}
 			catch(Exception e )
 			{
-				trans.Rollback();
+				if (trans != null) trans.Rollback();
 				throw e;
 			}
 			finally
@@ -669,7 +669,7 @@ namespace FileTrans
             }
             finally
             {
-                sqlDataReader.Close();
+                if (sqlDataReader != null) sqlDataReader.Close();
             }
             sqlConnection.Close();
             return fileSet;
@@ -699,7 +699,7 @@ namespace FileTrans
             }
             finally
             {
-                sqlDataReader.Close();
+                if (sqlDataReader != null) sqlDataReader.Close();
             }
         }
 
@@ -861,7 +861,7 @@ namespace FileTrans
             }
             finally
             {
-                sqlDataReader.Close();
+                if (sqlDataReader != null) sqlDataReader.Close();
             }
         }
 
@@ -1069,7 +1069,7 @@ namespace FileTrans
             }
             catch (Exception e)
             {
-                trans.Rollback();
+                if (trans != null) trans.Rollback();
                 throw e;
             }
             finally
@@ -1108,7 +1108,7 @@ namespace FileTrans
             }
             catch (Exception e)
             {
-                trans.Rollback();
+                if (trans != null) trans.Rollback();
                 throw e;
             }
             finally
@@ -1173,7 +1173,7 @@ namespace FileTrans
 				{
 					file = new FileSet( context );
 					file._guid = 
-								new System.Guid((string)sqlDataReader["FileSetID"]);
+								(System.Guid)sqlDataReader["FileSetID"];
 					file._title =
 							(string)sqlDataReader[TITLE];
 					file._description =
@@ -1447,7 +1447,7 @@ namespace FileTrans
 			}
 			finally
 			{
-				sqlDataReader.Close();			
+				if (sqlDataReader != null) sqlDataReader.Close();			
 			}
 		}
 
@@ -1489,7 +1489,7 @@ namespace FileTrans
 			}
 			finally
 			{
-				sqlDataReader.Close();			
+				if (sqlDataReader != null) sqlDataReader.Close();			
 			}
 		}
 
