@@ -1240,7 +1240,7 @@ namespace FileTrans
 
 		private void Insert(SqlConnection con,SqlTransaction trans)
 		{
-            if(FindGetAttachment(con,trans))//收到过
+            if(FindGetFileSet(con,trans))//收到过
                 throw new FileSetExistException();
             InternalInsert(con, trans);
 
@@ -1376,35 +1376,35 @@ namespace FileTrans
 
         }		
 
-		private bool FindGetAttachmentByRecv(SqlConnection con)
+		private bool FindGetFileSetByRecv(SqlConnection con)
 		{
             SqlCommand sqlCommand = new SqlCommand(FINDSQLBYRECV, con);
 			
-			return InternalFindGetAttachmentByRecv(sqlCommand);
+			return InternalFindGetFileSetByRecv(sqlCommand);
 		}
 
-        private bool FindGetAttachmentByRecv(SqlConnection con,SqlTransaction trans)
+        private bool FindGetFileSetByRecv(SqlConnection con,SqlTransaction trans)
 		{
             SqlCommand sqlCommand = new SqlCommand(FINDSQLBYRECV, con, trans);
 			
-			return InternalFindGetAttachmentByRecv(sqlCommand);
+			return InternalFindGetFileSetByRecv(sqlCommand);
 		}
 
-		private bool FindGetAttachment(SqlConnection con)
+		private bool FindGetFileSet(SqlConnection con)
 		{
             SqlCommand sqlCommand = new SqlCommand( FINDSQL, con);
 			
-			return InternalFindGetAttachment(sqlCommand);
+			return InternalFindGetFileSet(sqlCommand);
 		}
 
-        private bool FindGetAttachment(SqlConnection con, SqlTransaction trans)
+        private bool FindGetFileSet(SqlConnection con, SqlTransaction trans)
 		{
             SqlCommand sqlCommand = new SqlCommand(FINDSQL, con, trans);
 			
-			return InternalFindGetAttachment(sqlCommand);
+			return InternalFindGetFileSet(sqlCommand);
 		}
 
-        private bool InternalFindGetAttachmentByRecv(SqlCommand sqlCommand)
+        private bool InternalFindGetFileSetByRecv(SqlCommand sqlCommand)
 		{
 			SqlDataReader sqlDataReader = null;
 
@@ -1451,7 +1451,7 @@ namespace FileTrans
 			}
 		}
 
-		private bool InternalFindGetAttachment(SqlCommand sqlCommand)
+		private bool InternalFindGetFileSet(SqlCommand sqlCommand)
 		{
 			SqlDataReader sqlDataReader = null;
 
@@ -1502,7 +1502,7 @@ namespace FileTrans
             {
                 conn = new SqlConnection(context.dbstrEIPDb);
                 conn.Open();
-                fileset.FindGetAttachment(conn);
+                fileset.FindGetFileSet(conn);
                 fileset.AddReceiver(context.EmployeeID);
             }
             catch (Exception e)
@@ -1525,7 +1525,7 @@ namespace FileTrans
             {
                 conn = new SqlConnection(context.dbstrEIPDb);
                 conn.Open();
-                fileset.FindGetAttachmentByRecv(conn);
+                fileset.FindGetFileSetByRecv(conn);
                 fileset.AddReceiver(context.EmployeeID);
             }
             catch (Exception e)
