@@ -1192,8 +1192,6 @@ namespace FileTrans
                     file._filetransid =
                             (int)sqlDataReader["FileTransID"];
                     file._presender =
-                        (string)sqlDataReader[SENDERID];
-                    file._presender =
                         (string)sqlDataReader["cPreSender"];
 
 					fileSet.Add(file);
@@ -1263,9 +1261,9 @@ namespace FileTrans
 				= sqlCommand.ExecuteReader();
 
             sqlDataReader.Read();
-			int count = (int)sqlDataReader["MaxID"];
+			int maxID = (int)sqlDataReader["MaxID"];
             sqlDataReader.Close();
-			return count + 1;
+			return maxID + 1;
 		}
 
 		private void InternalInsert(SqlConnection con,SqlTransaction trans)

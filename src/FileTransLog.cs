@@ -72,7 +72,6 @@ namespace FileTrans
 		public void DeleteLog(int[] ids)
 		{
 			SqlConnection cnn = new SqlConnection( this._context .dbstrEIPDb );
-			string sqlstring = null;			
 			try
 			{
 				cnn.Open();
