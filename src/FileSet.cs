@@ -194,7 +194,7 @@ namespace FileTrans
             _description = string.Empty;
 
             _attachments = new ArrayList();
-            _folder = 0;
+            _folder = FileFolder.UNHANDLEFORLDERID;
             _sender = string.Empty;
             _receivers = new ArrayList();
             _datetime = System.DateTime.Now;
@@ -211,7 +211,7 @@ namespace FileTrans
             _guid =System.Guid.Empty;
             _description = string.Empty;
             _attachments = null;
-            _folder = 0;
+            _folder = FileFolder.UNHANDLEFORLDERID;
             _sender = string.Empty;
             _receivers = new ArrayList();
             _bNew = false;
@@ -593,7 +593,7 @@ namespace FileTrans
 					else
 					{
 						AddReceiver(sUser);
-						_folder = 0;
+						_folder = FileFolder.UNHANDLEFORLDERID;
 						InternalInsert(conn,trans);
 					}
                 }
